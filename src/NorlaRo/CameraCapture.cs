@@ -209,7 +209,7 @@ public static class CameraCapture
 
             var contentType = response.Content.Headers.ContentType?.MediaType ?? "";
 
-            await using var stream = await response.Content.ReadAsStreamAsync(token);
+            using var stream = await response.Content.ReadAsStreamAsync(token);
 
             // MJPEG endpoints (common on Dahua) keep streaming forever - take the first JPEG only.
             var isMjpeg = contentType.Contains("multipart", StringComparison.OrdinalIgnoreCase);

@@ -1,0 +1,6 @@
+namespace NorlaRo;
+
+public sealed class RemoteSupport
+{
+    public string? Code => throw new NotImplementedException();
+}
