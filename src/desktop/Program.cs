@@ -93,6 +93,12 @@ public class Program
     {
         try { System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.PerMonitorV2); } catch { }
 
+        await BuildRelayHost(args).RunAsync();
+    }
+
+    // The relay host, shared by --console and the tray's EmbeddedRelay.
+    internal static IHost BuildRelayHost(string[] args)
+    {
         var builder = Host.CreateApplicationBuilder(args);
         builder.Configuration.AddJsonFile(ConfigStore.FilePath, optional: false, reloadOnChange: true);
 
@@ -102,7 +108,6 @@ public class Program
         builder.Services.AddHostedService<Worker>();
         builder.Services.AddHostedService<HeartbeatService>();
 
-        var host = builder.Build();
-        await host.RunAsync();
+        return builder.Build();
     }
 }
