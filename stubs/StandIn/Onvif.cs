@@ -53,7 +53,10 @@ public sealed partial class StandInServer
             try { probe = await udp.ReceiveAsync(); }
             catch (ObjectDisposedException) { return; }
             catch (SocketException) { continue; }
-            if (!IPAddress.IsLoopback(probe.RemoteEndPoint.Address)) continue; // never answers beyond this machine
+            // Never answers beyond this machine. 0.0.0.0 is this machine too: Linux's source for multicast sent over
+            // a loopback-only network, where no address has a wide enough scope.
+            var from = probe.RemoteEndPoint.Address;
+            if (!IPAddress.IsLoopback(from) && !from.Equals(IPAddress.Any)) continue;
 
             XDocument doc;
             try { doc = XDocument.Parse(Encoding.UTF8.GetString(probe.Buffer)); }

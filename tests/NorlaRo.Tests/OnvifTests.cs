@@ -50,7 +50,7 @@ public class OnvifTests
         var wrong = Camera(standIn);
         await OnvifDiscovery.EnrichAsync(wrong, "admin", "nope", _ => { });
         Assert.Equal("", wrong.StreamUri);
-        Assert.Equal("Camera refused: Sender not Authorized", wrong.Detail);
+        Assert.Equal("Refused: Sender not Authorized", wrong.Detail);
 
         var noUser = Camera(standIn);
         await OnvifDiscovery.EnrichAsync(noUser, "", "", _ => { });
