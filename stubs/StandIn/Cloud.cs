@@ -51,7 +51,8 @@ public sealed partial class StandInServer
         {
             var deviceId = Str(body, "device_id");
             var row = Find(r => r.DeviceId == deviceId && deviceId != "");
-            if (row is null) return await Reply(ctx, 404, new JsonObject { ["message"] = $"No device row has device_id '{deviceId}'." });
+            // A relay not activated yet announces itself too: nothing to keep and no settings for it.
+            if (row is null) return await Reply(ctx, 200, new JsonObject { ["message"] = $"No device row has device_id '{deviceId}' yet." });
             lock (_cloudLock) { row.Relay = body; row.RelayAt = DateTimeOffset.UtcNow; }
             return await Reply(ctx, 200, new JsonObject { ["data"] = new JsonObject { ["id"] = row.Id, ["settings"] = row.Settings } });
         }
