@@ -62,9 +62,10 @@ public sealed partial class StandInServer
             var deviceId = Str(body, "device_id");
             var row = Find(r => r.DeviceId == deviceId && deviceId != "");
             if (row is null) return await Reply(ctx, 200, new JsonObject { ["response"] = "false", ["error"] = "device not found" });
-            var key = $"{deviceId}/{Path.GetFileName(Str(body, "filename"))}";
+            var filename = Path.GetFileName(Str(body, "filename"));
+            var key = $"{deviceId}/{filename}";
             var expires = DateTimeOffset.UtcNow.AddMinutes(5).ToUnixTimeSeconds();
-            var objectUrl = $"{origin}/s3/{Uri.EscapeDataString(deviceId)}/{Uri.EscapeDataString(Path.GetFileName(key))}";
+            var objectUrl = $"{origin}/s3/{Uri.EscapeDataString(deviceId)}/{Uri.EscapeDataString(filename)}";
             return await Reply(ctx, 200, new JsonObject
             {
                 ["response"] = "true",
