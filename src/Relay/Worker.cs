@@ -14,6 +14,7 @@ namespace NorlaRo;
 /// </summary>
 public sealed class Worker : BackgroundService
 {
+    private static readonly TimeSpan LiveInterval = TimeSpan.FromSeconds(1);
     private readonly ILogger<Worker> _logger;
     private readonly IConfiguration _configuration;
     private readonly RemoteSupport _remoteSupport;
@@ -208,7 +209,7 @@ public sealed class Worker : BackgroundService
         return false;
     }
 
-    // Frames again and again for the given seconds; a newer cameraLive for the device replaces this one.
+    // Frames again and again (one a second) for the given seconds; a newer cameraLive for the device replaces this one.
     private async Task LiveAsync(string channel, int index, int seconds, CancellationToken token)
     {
         var run = new CancellationTokenSource(TimeSpan.FromSeconds(seconds));
@@ -218,7 +219,11 @@ public sealed class Worker : BackgroundService
             _live[index] = run;
         }
         var frames = 0;
-        while (!run.IsCancellationRequested && await FrameAsync(channel, index, token, quiet: true)) frames++;
+        while (!run.IsCancellationRequested && await FrameAsync(channel, index, token, quiet: true))
+        {
+            frames++;
+            await Task.Delay(LiveInterval, token);
+        }
         lock (_gate) if (_live.TryGetValue(index, out var current) && current == run) _live.Remove(index);
         ActivityLog.Append(RelayEventKind.Uploaded, channel, $"Device {index}: live view ended, {frames} frames uploaded.");
     }
