@@ -211,6 +211,23 @@ public class RelayTests : IDisposable
     }
 
     [Fact]
+    public async Task AFailingHeartbeatIsLoggedOnceNotAtEveryBeat()
+    {
+        Support.ResetConfig(Config());
+        _standIn.Options.TokenLifetime = 30; // inside the refresh margin: every call refreshes first
+        await PairAsync();
+        var config = ConfigStore.Load();
+        config["CognitoUrl"] = $"http://127.0.0.1:{Support.FreePort()}/";
+        ConfigStore.Save(config);
+
+        await StartLiveAsync();
+        // Two beats fail: the one at start, and the one announcing the remote session.
+        await WaitFor(() => RelayStatus.Read()!.Channel.Contains("remote-"));
+        await Task.Delay(2000);
+        Assert.Single(ActivityLog.ReadRecent(50), e => e is { Kind: RelayEventKind.Error } && e.Detail.StartsWith("Device 1: heartbeat failing: "));
+    }
+
+    [Fact]
     public void WithoutADeviceIdTheRelayDoesNotStart()
     {
         Support.ResetConfig(Config(deviceId: ""));
