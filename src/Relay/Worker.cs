@@ -56,7 +56,6 @@ public sealed class Worker : BackgroundService
         catch (OperationCanceledException) { }
         finally
         {
-            lock (_gate) foreach (var live in _live.Values) live.Cancel();
             _realtime?.Close();
             _remoteSupport.Close();
             WriteStatus();
