@@ -66,7 +66,7 @@ public class OnvifTests
     [Fact]
     public async Task ARangeThatDoesNotParseIsNamedInTheError()
     {
-        foreach (var range in new[] { "127.0.0/32", "127.0.0.1/33", "10.0.0.0/8", "camera" })
+        foreach (var range in new[] { "127.0.0/32", "127.0.0.1/33", "127.0.0.0/8", "camera" })
         {
             var ex = await Assert.ThrowsAsync<FormatException>(() => OnvifDiscovery.ProbeRangeAsync(range, TimeSpan.FromMilliseconds(100), _ => { }));
             Assert.Contains($"'{range}'", ex.Message);
