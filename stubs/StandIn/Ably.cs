@@ -3,7 +3,6 @@
 //   POST /channels/{name}/messages {"name", "data"}           publishes (id and timestamp in Unix ms added)
 //   GET  /channels/{name}/messages?direction=forwards&start=ms the history from that time on
 using System.Net;
-using System.Text;
 using System.Text.Json.Nodes;
 
 namespace StandIn;
@@ -18,11 +17,7 @@ public sealed partial class StandInServer
         if (!path.StartsWith(prefix) || !path.EndsWith(suffix) || path.Length <= prefix.Length + suffix.Length) return false;
         var channel = Uri.UnescapeDataString(path.Substring(prefix.Length, path.Length - prefix.Length - suffix.Length));
 
-        var header = ctx.Request.Headers["Authorization"] ?? "";
-        var key = "";
-        try { if (header.StartsWith("Basic ")) key = Encoding.UTF8.GetString(Convert.FromBase64String(header.Substring(6).Trim())); }
-        catch (FormatException) { }
-        if (key != Options.AblyKey)
+        if (BasicCredentials(ctx.Request) != Options.AblyKey)
         {
             await Send(ctx, 401, new { error = new { message = "Invalid credentials: the key in the request is not this app's", code = 40101, statusCode = 401 } });
             return true;

@@ -56,17 +56,7 @@ public sealed partial class StandInServer
         return true;
     }
 
-    private bool BasicAuthOk(HttpListenerRequest request)
-    {
-        var header = request.Headers["Authorization"] ?? "";
-        if (!header.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase)) return false;
-        try
-        {
-            var pair = Encoding.UTF8.GetString(Convert.FromBase64String(header.Substring(6).Trim()));
-            return pair == Options.User + ":" + Options.Password;
-        }
-        catch (FormatException) { return false; }
-    }
+    private bool BasicAuthOk(HttpListenerRequest request) => BasicCredentials(request) == Options.User + ":" + Options.Password;
 
     /// <summary>A 640x360 JPEG drawn now, with the time on it.</summary>
     internal static byte[] DrawFrame()

@@ -131,6 +131,15 @@ public sealed partial class StandInServer : IDisposable
         return await reader.ReadToEndAsync();
     }
 
+    /// <summary>The "user:password" of a request's HTTP Basic Authorization header; "" when it has none.</summary>
+    internal static string BasicCredentials(HttpListenerRequest request)
+    {
+        var header = request.Headers["Authorization"] ?? "";
+        if (!header.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase)) return "";
+        try { return Encoding.UTF8.GetString(Convert.FromBase64String(header.Substring(6).Trim())); }
+        catch (FormatException) { return ""; }
+    }
+
     internal static Task Send(HttpListenerContext ctx, int status, object body)
         => SendText(ctx, status, body as string ?? System.Text.Json.JsonSerializer.Serialize(body), "application/json");
 
