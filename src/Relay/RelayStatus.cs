@@ -59,8 +59,11 @@ public sealed class RelayStatus
         Directory.CreateDirectory(ConfigStore.Directory);
         var temp = FilePath + "." + OwnerPid + ".tmp";
         File.WriteAllText(temp, JsonSerializer.Serialize(this));
-        File.Copy(temp, FilePath, overwrite: true);
-        File.Delete(temp);
+        // A rename puts the whole file in place at once: a reader sees the old status or the new one, never a part.
+        if (File.Exists(FilePath))
+            File.Replace(temp, FilePath, null);
+        else
+            File.Move(temp, FilePath);
     }
 
     private bool OwnerAlive()

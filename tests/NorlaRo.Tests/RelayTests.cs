@@ -185,8 +185,8 @@ public class RelayTests : IDisposable
             new JsonObject { ["data"] = new JsonObject { ["settings"] = new JsonObject { ["camera1"] = Camera("/mjpeg") } } });
         await PublishAsync("devicePC1", "settings");
 
-        await WaitFor(() => Profiles.Get(1).CameraUrl == Camera("/mjpeg"));
-        Assert.NotNull(Find(RelayEventKind.Config, "Settings updated from the server: Device 1 camera = "));
+        await WaitFor(() => Find(RelayEventKind.Config, "Settings updated from the server: Device 1 camera = ") != null);
+        Assert.Equal(Camera("/mjpeg"), Profiles.Get(1).CameraUrl);
     }
 
     [Fact]
