@@ -115,8 +115,10 @@ public static class ConfigStore
         var path = FilePath;
         var temp = path + ".tmp";
         File.WriteAllText(temp, config.ToJsonString(WriteOptions));
-        File.Copy(temp, path, overwrite: true);
-        File.Delete(temp);
+        if (File.Exists(path))
+            File.Replace(temp, path, null);
+        else
+            File.Move(temp, path);
     }
 
     // ---- Small helpers for reading typed values out of the JSON ----
