@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
@@ -139,7 +140,7 @@ public static class RelayApi
         }
 
         string camera = "camera1";
-        string filename = $"{camera}_{DateTime.UtcNow:yyyyMMddHHmmss}.jpg";
+        string filename = $"{camera}_{DateTime.UtcNow.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture)}.jpg";
 
         var request = new JsonObject
         {

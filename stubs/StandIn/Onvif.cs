@@ -1,12 +1,14 @@
 // Stand-in camera's ONVIF side, for OnvifDiscovery (the Search tab): WS-Discovery on UDP 3702 (multicast group
 // 239.255.255.250 joined on loopback, and unicast) answering Probe with a ProbeMatch, and the SOAP device service at
 // /onvif/device_service (GetDeviceInformation, GetCapabilities, GetProfiles, GetStreamUri; the media service is the
-// same address) that requires a WS-Security UsernameToken digest of --user/--password. Answers loopback only.
+// same address) that requires a WS-Security UsernameToken digest of --user/--password, Created within 5 minutes of
+// this clock. Answers loopback only.
 using System.Net;
 using System.Net.Sockets;
 using System.Security;
 using System.Security.Cryptography;
 using System.Text;
+using System.Xml;
 using System.Xml.Linq;
 
 namespace StandIn;
@@ -126,7 +128,8 @@ public sealed partial class StandInServer
         return true;
     }
 
-    // WS-Security UsernameToken: PasswordDigest = Base64(SHA1(nonce + created + password)), for --user.
+    // WS-Security UsernameToken: PasswordDigest = Base64(SHA1(nonce + created + password)), for --user; Created is an
+    // xs:dateTime near this clock.
     private bool DigestOk(XDocument request)
     {
         string Value(string name) => request.Descendants().FirstOrDefault(e => e.Name.LocalName == name)?.Value.Trim() ?? "";
@@ -134,7 +137,9 @@ public sealed partial class StandInServer
         {
             using var sha1 = SHA1.Create();
             var expected = sha1.ComputeHash(Convert.FromBase64String(Value("Nonce")).Concat(Encoding.UTF8.GetBytes(Value("Created") + Options.Password)).ToArray());
-            return Value("Username") == Options.User && Value("Password") == Convert.ToBase64String(expected);
+            var created = XmlConvert.ToDateTime(Value("Created"), XmlDateTimeSerializationMode.Utc);
+            return Value("Username") == Options.User && Value("Password") == Convert.ToBase64String(expected) &&
+                   Math.Abs((DateTime.UtcNow - created).TotalMinutes) < 5;
         }
         catch (FormatException) { return false; }
     }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Http;
 using System.Text;
 using NorlaRo;
@@ -73,11 +74,15 @@ public class CloudTests
         Directory.CreateDirectory(CameraCapture.CaptureDirectory);
         File.WriteAllBytes(Path.Combine(CameraCapture.CaptureDirectory, "device1.jpg"), jpeg);
 
-        var result = await RelayApi.UploadCaptureAsync(Profiles.Get(1));
+        var culture = CultureInfo.CurrentCulture; // a PC whose calendar is not the Gregorian one
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        RelayApiResult result;
+        try { result = await RelayApi.UploadCaptureAsync(Profiles.Get(1)); }
+        finally { CultureInfo.CurrentCulture = culture; }
 
         Assert.True(result.Success, result.Error);
         var upload = (await Row(s))["uploads"]![0]!;
-        Assert.StartsWith("pc01/camera1_", upload["key"]!.ToString());
+        Assert.Matches(@"^pc01/camera1_20\d{12}\.jpg$", upload["key"]!.ToString());
         Assert.Equal(jpeg, await Http.GetByteArrayAsync(upload["url"]!.ToString()));
         Assert.Equal($"Uploaded {jpeg.Length:N0} bytes to {upload["url"]}", result.Summary);
 

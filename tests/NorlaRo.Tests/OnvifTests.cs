@@ -1,3 +1,4 @@
+using System.Globalization;
 using NorlaRo;
 
 namespace NorlaRo.Tests;
@@ -32,7 +33,11 @@ public class OnvifTests
         using var standIn = Support.StartStandIn(o => o.Password = "p@ss:w/rd");
         var cam = Camera(standIn);
 
-        await OnvifDiscovery.EnrichAsync(cam, "admin", "p@ss:w/rd", _ => { });
+        // A PC whose culture has another calendar still sends the camera today's time.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        try { await OnvifDiscovery.EnrichAsync(cam, "admin", "p@ss:w/rd", _ => { }); }
+        finally { CultureInfo.CurrentCulture = culture; }
 
         Assert.Equal("", cam.Detail);
         Assert.Equal("StandIn Loopback Cam 1", cam.Describe());
