@@ -80,6 +80,7 @@ public static class CameraCapture
                 TryKill(process); TryDelete(tempPath);
                 return Fail(camera, url, $"timed out after {RtspTimeout.TotalSeconds:0}s waiting for a frame", started);
             }
+            catch (OperationCanceledException) { TryKill(process); throw; }
 
             var stderr = (await stderrTask).Trim();
             if (process.ExitCode != 0)

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using NorlaRo;
 
 namespace NorlaRo.Tests;
@@ -52,7 +54,7 @@ public class CameraCaptureTests
     }
 
     [Fact]
-    public async Task RtspNeedsFfmpegAndReportsARefusedConnection()
+    public async Task RtspNeedsFfmpegReportsARefusedConnectionAndStopsFfmpegWhenCancelled()
     {
         Support.ResetConfig(new JsonObject());
         var url = $"rtsp://127.0.0.1:{Support.FreePort()}/stream1";
@@ -64,5 +66,24 @@ public class CameraCaptureTests
         var refused = await CameraCapture.CaptureAsync("device1", url);
         Assert.False(refused.Success);
         Assert.StartsWith("connection refused", refused.Error);
+
+        // A camera that takes the connection and never answers: the caller gives up, and ffmpeg must go too.
+        var camera = new TcpListener(IPAddress.Loopback, 0);
+        camera.Start();
+        using var cancel = new CancellationTokenSource();
+        var capture = CameraCapture.CaptureAsync("device1", $"rtsp://127.0.0.1:{((IPEndPoint)camera.LocalEndpoint).Port}/stream1", cancel.Token);
+        using var ffmpeg = await camera.AcceptTcpClientAsync();
+        var stream = ffmpeg.GetStream();
+        var buffer = new byte[4096];
+        Assert.True(await stream.ReadAsync(buffer, 0, buffer.Length) > 0); // its first request: it now waits for an answer
+        cancel.Cancel();
+        Assert.False((await capture).Success);
+        var closed = Task.Run(() =>
+        {
+            try { while (stream.Read(buffer, 0, buffer.Length) > 0) { } }
+            catch (IOException) { }
+        });
+        Assert.True(closed.Wait(TimeSpan.FromSeconds(10)), "ffmpeg still holds the connection");
+        camera.Stop();
     }
 }
