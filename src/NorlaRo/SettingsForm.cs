@@ -48,7 +48,7 @@ public class SettingsForm : Form
         RefreshStatus();
 
         // A settings push reports its progress; show it if the activity tab is open.
-        SettingsPush.Status += msg =>
+        SettingsPush.Status += _pushStatus = msg =>
         {
             if (IsDisposed) return;
             try
@@ -292,6 +292,7 @@ public class SettingsForm : Form
 
     private NodeObj _config = new();
     private bool _dirty;
+    private Action<string>? _pushStatus;
 
     private readonly TabControl _activityFilter = new();
     private readonly RichTextBox _activity = new();
@@ -1070,9 +1071,9 @@ public class SettingsForm : Form
         try
         {
             // Read the file into memory first, so the picture box doesn't keep the capture
-            // file open.
+            // file open. The stream stays open: the image reads from it while it is shown.
             var bytes = File.ReadAllBytes(result.FilePath);
-            using var ms = new MemoryStream(bytes);
+            var ms = new MemoryStream(bytes);
             var img = Image.FromStream(ms);
 
             preview.Image?.Dispose();
@@ -1179,7 +1180,7 @@ public class SettingsForm : Form
 
             var size = new FileInfo(dest).Length;
             var saved = File.ReadAllBytes(dest);
-            using var ms2 = new MemoryStream(saved);
+            var ms2 = new MemoryStream(saved); // open while the image is shown
             preview.Image?.Dispose();
             preview.Image = Image.FromStream(ms2);
             info.Text = $"{preview.Image.Width} x {preview.Image.Height}   {CameraCaptureResult.FormatSize(size)}\n" +
@@ -1375,9 +1376,11 @@ public class SettingsForm : Form
                 "LanteNia Relay", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
             if (r == DialogResult.Cancel) { e.Cancel = true; return; }
             if (r == DialogResult.Yes) Save();
+            if (_dirty && r == DialogResult.Yes) { e.Cancel = true; return; } // the save failed: keep the edits
         }
         _statusTimer.Stop();
         _activityTimer.Stop();
+        SettingsPush.Status -= _pushStatus;
         foreach (var t in _devices) t.Preview.Image?.Dispose();
         base.OnFormClosing(e);
     }
