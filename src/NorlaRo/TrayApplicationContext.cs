@@ -34,6 +34,7 @@ public class TrayApplicationContext : ApplicationContext
             Text = "LanteNia Relay"
         };
         _icon.ContextMenuStrip = BuildMenu();
+        _ = _icon.ContextMenuStrip.Handle; // the log watcher's BeginInvoke needs it before the menu is first shown
         _icon.MouseClick += (_, e) =>
         {
             if (e.Button == MouseButtons.Left) ShowSettings(TabTarget.Settings);
