@@ -63,7 +63,9 @@ public static class ConfigStore
         }
         catch (JsonException)
         {
-            // Never crash a service over a bad config.
+            // Never crash a service over a bad config. Keep a copy of it, though: saving what this returns replaces it.
+            try { File.Copy(FilePath, Path.Combine(Directory, "appsettings.backup.json"), overwrite: true); }
+            catch { }
             return new JsonObject();
         }
     }

@@ -43,7 +43,7 @@ public static class ConfigSync
             if (settingsObj is null) return $"{profile.Name}: row has no settings.";
 
             if (!ApplyFromSettings(profile, settingsObj, out var summary))
-                return $"{profile.Name}: settings unchanged (server camera1 = \"{Normalize(FindPropertyOrNull(settingsObj, "camera1")) ?? "(none)"}\"; keys: {string.Join(", ", settingsObj.Select(k => k.Key))}).";
+                return summary != "" ? summary : $"{profile.Name}: settings unchanged (server camera1 = \"{Normalize(FindPropertyOrNull(settingsObj, "camera1")) ?? "(none)"}\"; keys: {string.Join(", ", settingsObj.Select(k => k.Key))}).";
             return summary;
         }
         catch (Exception ex)

@@ -211,7 +211,7 @@ public sealed class Worker : BackgroundService
     // Frames again and again (one a second) for the given seconds; a newer cameraLive for the device replaces this one.
     private async Task LiveAsync(string channel, int index, int seconds, CancellationToken token)
     {
-        var run = new CancellationTokenSource(TimeSpan.FromSeconds(seconds));
+        using var run = new CancellationTokenSource(TimeSpan.FromSeconds(seconds));
         lock (_gate)
         {
             if (_live.TryGetValue(index, out var previous)) previous.Cancel();
