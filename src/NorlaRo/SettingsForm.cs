@@ -1376,7 +1376,7 @@ public class SettingsForm : Form
                 "LanteNia Relay", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
             if (r == DialogResult.Cancel) { e.Cancel = true; return; }
             if (r == DialogResult.Yes) Save();
-            if (_dirty && r == DialogResult.Yes) { e.Cancel = true; return; } // the save failed: keep the edits
+            if (r == DialogResult.Yes && _dirty) { e.Cancel = true; return; } // the save failed: keep the window and the edits
         }
         _statusTimer.Stop();
         _activityTimer.Stop();
