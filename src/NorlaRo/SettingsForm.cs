@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using NodeObj = System.Text.Json.Nodes.JsonObject;
 
 namespace NorlaRo;
 
@@ -290,7 +289,7 @@ public class SettingsForm : Form
     private List<OnvifCamera> _discovered = [];
     private CancellationTokenSource? _scanCts;
 
-    private NodeObj _config = new();
+    private JsonObject _config = new();
     private bool _dirty;
     private Action<string>? _pushStatus;
 
