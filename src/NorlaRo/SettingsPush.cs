@@ -40,7 +40,7 @@ public static class SettingsPush
     public static void Schedule(int deviceIndex)
     {
         var cts = new CancellationTokenSource();
-        var prev = Pending.AddOrUpdate(deviceIndex, cts, (_, old) => { old.Cancel(); return cts; });
+        Pending.AddOrUpdate(deviceIndex, cts, (_, old) => { old.Cancel(); return cts; });
         _ = Task.Run(async () =>
         {
             try

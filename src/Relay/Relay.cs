@@ -91,7 +91,6 @@ public static class RelayApi
     public static async Task<RelayApiResult> PostDeviceRelayAsync(DeviceProfile profile, CancellationToken token = default)
     {
         var json = ConfigStore.Load();
-        string deviceId = profile.DeviceId;
         // The pairing ID belongs to the machine, so only the primary profile sends it.
         string pairingCode = profile.IsPrimary ? ConfigStore.GetString(json, "PairingCode") : "";
         string url = EffectiveApiUrl(ConfigStore.GetString(json, "ApiUrl"));
