@@ -790,7 +790,7 @@ public class SettingsForm : Form
     private void RefreshActivity()
     {
         var filter = _activityFilter.SelectedIndex; // 0 = All, otherwise the device index
-        var events = ActivityLog.ReadRecent(200);
+        var events = ActivityLog.ReadRecent(ActivityLog.Keep);
         events.Reverse(); // oldest first, so the newest line lands at the bottom as in a terminal
         if (filter > 0) events = events.Where(e => DeviceOf(e) == filter).ToList();
 
@@ -827,7 +827,7 @@ public class SettingsForm : Form
 
         _activityInfo.Text = events.Count == 0
             ? filter == 0 ? "No activity recorded yet." : $"No activity for Device {filter} yet."
-            : $"{events.Count} events - newest at the bottom, last {200} kept";
+            : $"{events.Count} events - newest at the bottom, last {ActivityLog.Keep} kept";
     }
 
     private static string Label(RelayEventKind kind) => kind switch
