@@ -14,8 +14,8 @@ public static class LanteNiaApi
     }
 
     // Latest screenshot upload status per device: storage key, time in Unix milliseconds and status.
-    public static readonly System.Collections.Concurrent.ConcurrentDictionary<int, (string Key, long At, string Status)> LastImage = new();
-    public static void NoteImage(DeviceProfile p, string key, string status) => LastImage[p.Index] = (key ?? $"screens/{p.DeviceId}.jpg", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), status);
+    public static readonly ConcurrentDictionary<int, (string Key, long At, string Status)> LastImage = new();
+    public static void NoteImage(DeviceProfile p, string? key, string status) => LastImage[p.Index] = (key ?? $"screens/{p.DeviceId}.jpg", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), status);
 
     public static async Task<Result> SendHeartbeatAsync(DeviceProfile p, string remoteCode, CancellationToken ct = default)
     {

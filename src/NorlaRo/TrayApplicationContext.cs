@@ -85,7 +85,7 @@ public class TrayApplicationContext : ApplicationContext
         var menu = new ContextMenuStrip();
         menu.Items.Add(new ToolStripMenuItem("Settings...", null, (_, _) => ShowSettings(TabTarget.Settings))
         {
-            Font = new System.Drawing.Font(menu.Font, FontStyle.Bold)
+            Font = new Font(menu.Font, FontStyle.Bold)
         });
         menu.Items.Add("Recent activity...", null, (_, _) => ShowSettings(TabTarget.Activity));
         menu.Items.Add(new ToolStripSeparator());
@@ -316,7 +316,7 @@ public class TrayApplicationContext : ApplicationContext
         var state = RelayControl.GetState();
         var config = ConfigStore.Load();
         var deviceId = ConfigStore.GetString(config, "DeviceId");
-        var channel = string.IsNullOrWhiteSpace(deviceId) ? "(no Device ID set)" : ConfigStore.ChannelFor(deviceId!);
+        var channel = string.IsNullOrWhiteSpace(deviceId) ? "(no Device ID set)" : ConfigStore.ChannelFor(deviceId);
         var live = RelayStatus.Read();
         var ablyPart = live is null || live.IsStale ? channel : $"{live.AblyState} - {channel}";
         var tip = $"LanteNia Relay - {RelayControl.Describe(state)}\n{ablyPart}";

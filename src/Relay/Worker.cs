@@ -195,14 +195,14 @@ public sealed class Worker : BackgroundService
         token.ThrowIfCancellationRequested();
         if (upload?.Success == true)
         {
-            LanteNiaApi.NoteImage(profile, null!, "uploaded");
+            LanteNiaApi.NoteImage(profile, null, "uploaded");
             _logger.LogInformation("{Name}: {Capture}; {Upload}", profile.Name, capture.Summary, upload.Summary);
             if (!quiet) ActivityLog.Append(RelayEventKind.Uploaded, channel, $"{profile.Name}: {capture.Summary}. {upload.Summary}");
             return true;
         }
 
         var why = upload == null ? "camera capture failed: " + capture.Error : "upload failed: " + upload.Summary;
-        LanteNiaApi.NoteImage(profile, null!, "failed");
+        LanteNiaApi.NoteImage(profile, null, "failed");
         _logger.LogWarning("{Name}: {Why}", profile.Name, why);
         ActivityLog.Append(RelayEventKind.Failed, channel, $"{profile.Name}: {why}");
         return false;
