@@ -129,7 +129,7 @@ public static class CameraCapture
 
     /// <summary>
     /// Looks for ffmpeg.exe at "FfmpegPath" in appsettings.json, beside the exe,
-    /// at %APPDATA%\OnePlayRelay\ffmpeg\ffmpeg.exe, then on the PATH.
+    /// in the config folder's ffmpeg folder, then on the PATH.
     /// </summary>
     public static string? FindFfmpeg()
     {

@@ -20,7 +20,7 @@ public class Program
     [STAThread]
     public static int Main(string[] args)
     {
-        // Create settings.json up front so every mode has a file to read and edit.
+        // Create appsettings.json up front so every mode has a file to read and edit.
         ConfigStore.EnsureExists();
 
         int pairingCodeAt = Array.IndexOf(args, "--pairing-code");
