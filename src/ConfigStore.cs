@@ -44,12 +44,15 @@ public static class ConfigStore
     /// <summary>Resets the configuration to defaults, keeping a backup of the old file.</summary>
     public static void RestoreDefaults()
     {
-        if (File.Exists(FilePath))
-        {
-            try { File.Copy(FilePath, Path.Combine(Directory, "appsettings.backup.json"), overwrite: true); }
-            catch { }
-        }
+        if (File.Exists(FilePath)) KeepBackup();
         Save(BuildDefaults());
+    }
+
+    /// <summary>Copies the config to appsettings.backup.json. Best effort.</summary>
+    private static void KeepBackup()
+    {
+        try { File.Copy(FilePath, Path.Combine(Directory, "appsettings.backup.json"), overwrite: true); }
+        catch { }
     }
 
     public static JsonObject Load()
@@ -64,8 +67,7 @@ public static class ConfigStore
         catch (JsonException)
         {
             // Never crash a service over a bad config. Keep a copy of it, though: saving what this returns replaces it.
-            try { File.Copy(FilePath, Path.Combine(Directory, "appsettings.backup.json"), overwrite: true); }
-            catch { }
+            KeepBackup();
             return new JsonObject();
         }
     }
